@@ -3,7 +3,7 @@
 /// </summary>
 internal sealed record BridgeHealth(
     bool ReaderAvailable,
-    string ReaderName,
+    string? ReaderName,
     bool CardPresent,
     long EventVersion,
     string Message);

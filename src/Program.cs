@@ -116,9 +116,9 @@ internal static partial class ThaiIdCardReader
         bool preserveSeparators = false)
     {
         var bytes = ReadBinary(card, protocol, offset, length);
-        // Unused bytes can be padding of NUL, 0xFF (shown as 'ÿ' in this code page) or spaces,
-        // which are trimmed from both ends.
-        var text = ThaiEncoding.GetString(bytes).Trim('\0', 'ÿ', ' ');
+        // Unused bytes can be padding of NUL, 0xFF (decoded as U+F8C8 in this code page) or
+        // spaces, which are trimmed from both ends.
+        var text = ThaiEncoding.GetString(bytes).Trim('\0', '\uF8C8', ' ');
         return preserveSeparators
             ? text
             : Regex.Replace(text.Replace('#', ' '), @"\s+", " ").Trim();

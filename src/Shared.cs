@@ -13,8 +13,8 @@ internal record ThaiIdCardData(
     [property: JsonPropertyName("subdistrict")] string Subdistrict,
     [property: JsonPropertyName("district")] string District,
     [property: JsonPropertyName("province")] string Province,
-    [property: JsonPropertyName("photo")] string Photo);
-internal record CardEvent(long Version, bool CardPresent, ThaiIdCardData? Card);
+    [property: JsonPropertyName("photo")] string? Photo);
+internal record CardEvent(long Version, bool CardPresent, ThaiIdCardData? Card = null);
 
 internal static class BridgeInstall
 {
