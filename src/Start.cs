@@ -9,7 +9,8 @@ var builder = WebApplication.CreateBuilder(args);
 builder.WebHost.UseUrls("http://127.0.0.1:17845");
 builder.Services.AddHttpClient();
 builder.Services.AddCors();
-builder.Services.AddSingleton<BridgeSettings>();
+// Made at the start, so that a first start carries its configuration over into settings.json.
+builder.Services.AddSingleton(new BridgeSettings(builder.Configuration));
 builder.Services.AddSingleton<BridgePairing>();
 builder.Services.AddSingleton<CardMonitor>();
 builder.Services.AddHostedService(services => services.GetRequiredService<CardMonitor>());
