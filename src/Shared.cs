@@ -158,12 +158,13 @@ internal sealed class BridgePairing(System.Net.Http.IHttpClientFactory httpClien
         client.DefaultRequestHeaders.Accept.Add(new System.Net.Http.Headers.MediaTypeWithQualityHeaderValue("application/json"));
         using var response = await client.PostAsJsonAsync($"{serverUrl}/api/bridge/activate", new { code }, cancellationToken);
         var body = await response.Content.ReadAsStringAsync(cancellationToken);
-        using var document = JsonDocument.Parse(body);
         if (!response.IsSuccessStatusCode)
         {
-            var error = ServerMessage(document.RootElement);
+            string? error = null;
+            try { using var failure = JsonDocument.Parse(body); error = ServerMessage(failure.RootElement); } catch (JsonException) { }
             return new(false, null, error ?? "จับคู่ไม่สำเร็จ กรุณาลองอีกครั้ง");
         }
+        using var document = JsonDocument.Parse(body);
         var token = document.RootElement.GetProperty("access_token").GetString();
         settings.Save(serverUrl, token);
         var terminal = document.RootElement.TryGetProperty("terminal", out var item) && item.TryGetProperty("code", out var value) ? value.GetString() : null;

@@ -19,7 +19,9 @@ public class BridgeFactory : WebApplicationFactory<Program>
         protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
         {
             var code = (await request.Content!.ReadFromJsonAsync<JsonElement>(cancellationToken)).GetProperty("code").GetString();
-            return request.RequestUri!.AbsolutePath == "/api/bridge/activate" && code == "482913"
+            if (request.RequestUri!.Host == "gateway.test")
+                return new(HttpStatusCode.BadGateway) { Content = new StringContent("<html><body>502 Bad Gateway</body></html>") };
+            return request.RequestUri.AbsolutePath == "/api/bridge/activate" && code == "482913"
                 ? new(HttpStatusCode.OK) { Content = JsonContent.Create(new { access_token = "token-1", terminal = new { code = "FD-01" } }) }
                 : new(HttpStatusCode.UnprocessableEntity) { Content = JsonContent.Create(new { message = "invalid", errors = new { code = new[] { "รหัสไม่ถูกต้อง" } } }) };
         }
@@ -66,6 +68,9 @@ public class ApiTests(BridgeFactory factory) : IClassFixture<BridgeFactory>
         var refused = await client.PostAsJsonAsync("/pair", new PairRequest("http://clinic.test", "000000"));
         Assert.Equal(new PairResult(false, null, "รหัสไม่ถูกต้อง"), await refused.Content.ReadFromJsonAsync<PairResult>());
         Assert.False(File.Exists(SettingsFile));
+
+        var gateway = await client.PostAsJsonAsync("/pair", new PairRequest("http://gateway.test", "482913"));
+        Assert.Equal(new PairResult(false, null, "จับคู่ไม่สำเร็จ กรุณาลองอีกครั้ง"), await gateway.Content.ReadFromJsonAsync<PairResult>());
 
         var paired = await client.PostAsJsonAsync("/pair", new PairRequest("http://clinic.test", "482913"));
         Assert.Equal(new PairResult(true, "FD-01", null), await paired.Content.ReadFromJsonAsync<PairResult>());
