@@ -13,7 +13,7 @@ internal static partial class ThaiIdCardReader
     /// SELECT by application ID command: the first five bytes are the header with Lc of 8, followed
     /// by the eight-byte identifier.
     /// </summary>
-    private static readonly byte[] ThaiApplication =
+    private static readonly byte[] SelectThaiApplication =
     [
         0x00, 0xA4, 0x04, 0x00, 0x08,
         0xA0, 0x00, 0x00, 0x00, 0x54, 0x48, 0x00, 0x01
@@ -82,7 +82,7 @@ internal static partial class ThaiIdCardReader
         {
             // The application must be selected before any read, because the read offsets below
             // refer to its files.
-            Transmit(card, protocol, ThaiApplication);
+            Transmit(card, protocol, SelectThaiApplication);
             // The citizen number occupies 13 bytes at offset 0x0004; any spaces are removed before
             // the 13-digit check.
             var citizenId = ReadText(card, protocol, 0x0004, 13).Replace(" ", string.Empty);
