@@ -333,7 +333,7 @@ internal static partial class ThaiIdCardReader
                 throw new SmartCardException("ไม่พบเครื่องอ่านบัตรประชาชน");
             }
 
-            var buffer = new char[(int)length];
+            var buffer = new char[length];
             result = Native.SCardListReaders(Handle, null, buffer, ref length);
             if (result != Success)
             {
